@@ -233,6 +233,68 @@ namespace RestApi20
             id = _id;
         }
     }
+    /// <summary>
+    /// The three parts of one account update: details, positions and transactions since trans_id.
+    /// A part is needed when its callback is given; a part that is not needed counts as completed.
+    /// </summary>
+    public class AccountDetailsState
+    {
+        public String id;
+        public long trans_id;
+        public bool completed;
+        public AccountCallbacks account_callbacks;
+        public AccountState account_details_state;
+        public AccountState account_positions_state;
+        public AccountState account_transactions_state;
+
+        public AccountDetailsState(String _id, long _trans_id, bool _completed, AccountCallbacks _account_callbacks)
+        {
+            id = _id;
+            trans_id = _trans_id;
+            completed = _completed;
+            account_callbacks = _account_callbacks;
+            account_details_state = new AccountState(_id);
+            account_positions_state = new AccountState(_id);
+            account_transactions_state = new AccountState(_id);
+        }
+
+        public String AccountID()
+        {
+            return (id);
+        }
+        public bool IsNeedDetails()
+        {
+            return (null != account_callbacks && null != account_callbacks.account_details_callback);
+        }
+        public bool IsNeedPositions()
+        {
+            return (null != account_callbacks && null != account_callbacks.account_positions_callback);
+        }
+        public bool IsNeedTransactions()
+        {
+            return (null != account_callbacks && null != account_callbacks.account_transactions_callback);
+        }
+        public bool IsTimeouted()
+        {
+            return (account_details_state.IsTimeouted() || account_positions_state.IsTimeouted() || account_transactions_state.IsTimeouted());
+        }
+        public bool IsCompleted()
+        {
+            if (completed) return (true);
+            if (IsNeedDetails() && !account_details_state.IsCompleted()) return (false);
+            if (IsNeedPositions() && !account_positions_state.IsCompleted()) return (false);
+            if (IsNeedTransactions() && !account_transactions_state.IsCompleted()) return (false);
+            return (true);
+        }
+        public bool Stop()
+        {
+            account_details_state.Stop();
+            account_positions_state.Stop();
+            account_transactions_state.Stop();
+            completed = true;
+            return (true);
+        }
+    }
     public class AccountCallbacks
     {
         public AccountDetailsCallback account_details_callback;

@@ -13,10 +13,10 @@ namespace RestApi20
 {
     public class Rest20 : RestBase
 	{
-		private static string s_apiServer = "https://api-fxpractice.oanda.com/";
-        private static string s_apiStreamServer = "https://stream-fxpractice.oanda.com/";
-        private static string s_apiRealServer = "https://api-fxtrade.oanda.com/";
-        private static string s_apiRealStreamServer = "https://stream-fxtrade.oanda.com/";
+		public static string s_apiServer = "https://api-fxpractice.oanda.com/";
+        public static string s_apiStreamServer = "https://stream-fxpractice.oanda.com/";
+        public static string s_apiRealServer = "https://api-fxtrade.oanda.com/";
+        public static string s_apiRealStreamServer = "https://stream-fxtrade.oanda.com/";
 
         const int RES_OK = 1;
         const int RES_FAIL = 0;

@@ -8,12 +8,12 @@ namespace RestApi20.Communications
     internal class PricesResponse
     {
         public long time { get; set; }
-        public List<RestApi20.DataTypes.Price> prices { get; set; }
+        public List<RestApi20.DataTypes.Price_v2> prices { get; set; }
     }
 
     internal class StreamPricesResponse
     {
-        public List<RestApi20.DataTypes.Price> prices { get; set; }
+        public List<RestApi20.DataTypes.Price_v2> prices { get; set; }
     }
 
     internal class PricePollRequest
