@@ -258,6 +258,7 @@ namespace RestApi20
             string responseString = MakeRequest(RequestSting, "POST", requestParams);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
+            serializer.RegisterConverters(new JavaScriptConverter[] { new OrderTransactionConverter() });
             T ret = default(T);
 
             try
@@ -282,6 +283,7 @@ namespace RestApi20
             if (responseString.Length > 0)
             {
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
+                serializer.RegisterConverters(new JavaScriptConverter[] { new OrderTransactionConverter() });
                 T ret = default(T);
 
                 try
@@ -980,6 +982,7 @@ namespace RestApi20
         private bool ParseTransInfo(string responseString, ref Transaction_v2 transaction)
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
+            serializer.RegisterConverters(new JavaScriptConverter[] { new OrderTransactionConverter() });
 
             if("MARKET_ORDER" == transaction.type)
             {
@@ -1736,6 +1739,7 @@ namespace RestApi20
         private static void ExtendTransForType<T>(TransactionsResponse_v2 trans_resp, string ttype, string sData)
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
+            serializer.RegisterConverters(new JavaScriptConverter[] { new OrderTransactionConverter() });
 
             TypeTransactionsResponse_v2<T> specific_transactions_resp = serializer.Deserialize<TypeTransactionsResponse_v2<T>>(sData);
 
