@@ -2145,8 +2145,12 @@ namespace RestApi20
                 request1.Timeout = 30000;
 
                 // A body is written for POST and PATCH always, and for PUT only when postData is
-                // given. A POST with null postData throws inside GetBytes and ends up returning
-                // "".
+                // given; a PUT without one says so with a zero length, which Mono leaves out. A
+                // POST with null postData throws inside GetBytes and ends up returning "".
+                if (method == "PUT" && postData == null)
+                {
+                    request1.ContentLength = 0;
+                }
                 if (method == "POST" || method == "PATCH" || (method == "PUT" && postData != null))
                 {
                     byte[] byteData = UTF8Encoding.UTF8.GetBytes(postData);
