@@ -291,7 +291,6 @@ namespace RestApi20
             account_details_state.Stop();
             account_positions_state.Stop();
             account_transactions_state.Stop();
-            completed = true;
             return (true);
         }
     }

@@ -20,7 +20,7 @@ namespace V20Server
     /// <summary>
     /// An error reply: the HTTP status and a body that carries the errorMessage.
     /// </summary>
-    public class ApiError : Exception
+    internal class ApiError : Exception
     {
         public int status;
         public Dictionary<string, object> body;
@@ -33,14 +33,14 @@ namespace V20Server
         }
     }
 
-    public class Tick
+    internal class Tick
     {
         public string instrument;
         public DateTime time;
         public decimal bid, ask;
     }
 
-    public class Trade
+    internal class Trade
     {
         public long id;
         public string instrument;
@@ -48,7 +48,7 @@ namespace V20Server
         public DateTime open_time;
     }
 
-    public class Account
+    internal class Account
     {
         public string id, alias, currency;
         public decimal balance;
@@ -162,7 +162,7 @@ namespace V20Server
 
                 if (stream)
                 {
-                    Stream(seg, req.QueryString, resp);
+                    ServeStream(seg, req.QueryString, resp);
                 }
                 else
                 {
@@ -273,7 +273,7 @@ namespace V20Server
         /// by "\n"; the transactions stream sends the account's new transactions, lines ended by
         /// "\r\n". Both then send a heartbeat at each interval until the client goes away.
         /// </summary>
-        private void Stream(string[] seg, NameValueCollection query, HttpListenerResponse resp)
+        private void ServeStream(string[] seg, NameValueCollection query, HttpListenerResponse resp)
         {
             Account acc = null;
             lock (this)
@@ -377,22 +377,22 @@ namespace V20Server
         }
 
         // Times are RFC3339 strings in UTC; prices, units and ids are strings, as v20 sends them.
-        public static string Time(DateTime dt)
+        private static string Time(DateTime dt)
         {
             return (dt.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.ffffff", CultureInfo.InvariantCulture) + "000Z");
         }
 
-        public static DateTime ParseTime(string s)
+        private static DateTime ParseTime(string s)
         {
             return (DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal));
         }
 
-        public static string Str(decimal d)
+        private static string Str(decimal d)
         {
             return (d.ToString(CultureInfo.InvariantCulture));
         }
 
-        public static decimal Dec(object o)
+        private static decimal Dec(object o)
         {
             return (decimal.Parse(Convert.ToString(o, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture));
         }
@@ -405,7 +405,7 @@ namespace V20Server
         }
     }
 
-    public class Program
+    internal class Program
     {
         /// <summary>
         /// V20Server.exe DATA_FILE TRADING_PORT STREAM_PORT [HEARTBEAT_SECONDS, 5 by default]
