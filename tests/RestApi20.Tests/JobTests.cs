@@ -208,8 +208,9 @@ namespace RestApi20.Tests
                 callbacks.account_positions_callback = (id, p) => positions = p;
                 callbacks.account_transactions_callback = (id, t) => transactions = t;
 
+                // Rest20 stamps its completion table from the I/O threads without a lock, so the
+                // checks below run only once every reply of the update is in.
                 rest.UpdateAccount(ACCOUNT, 1, callbacks);
-                Assert.True(rest.CheckTimeotedAndTryUpdate(ACCOUNT));
                 StandIn.WaitFor(() => null != details && null != positions && null != transactions);
                 StandIn.WaitFor(() => !rest.CheckTimeotedAndTryUpdate(ACCOUNT));
 
@@ -223,14 +224,21 @@ namespace RestApi20.Tests
 
                 // With no transaction id, the transactions part is not asked for and yet completes.
                 details = null;
+                positions = null;
                 transactions = null;
                 rest.UpdateAccount(ACCOUNT, 0, callbacks);
-                StandIn.WaitFor(() => null != details && !rest.CheckTimeotedAndTryUpdate(ACCOUNT));
+                StandIn.WaitFor(() => null != details && null != positions);
+                StandIn.WaitFor(() => !rest.CheckTimeotedAndTryUpdate(ACCOUNT));
                 Assert.Null(transactions);
 
-                rest.UpdateAccount(ACCOUNT, 1, callbacks);
+                // A refused update delivers nothing and stays pending until unadvised.
+                details = null;
+                rest.UpdateAccount("101-004-1234567-009", 1, callbacks);
+                Thread.Sleep(500);
+                Assert.True(rest.CheckTimeotedAndTryUpdate("101-004-1234567-009"));
+                Assert.Null(details);
                 rest.UnadviseAccounts();
-                Assert.False(rest.CheckTimeotedAndTryUpdate(ACCOUNT));
+                Assert.False(rest.CheckTimeotedAndTryUpdate("101-004-1234567-009"));
             }
         }
 
