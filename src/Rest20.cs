@@ -42,7 +42,7 @@ namespace RestApi20
         static Hashtable accsRequests = null;
         /// <summary>
         /// These completion-time tables are filled by callbacks on I/O threads and read by the
-        /// Check methods, without any lock.
+        /// Check methods, so each is used only under a lock on the table itself.
         /// </summary>
         static Dictionary<string, DateTime> accsCompletedRequests = null;
         static Dictionary<int, DateTime> htCompletedRequests = null;
@@ -1578,7 +1578,10 @@ namespace RestApi20
                     myRequestState.Stop();
                     Log("UnsubscribeSymbolHT Stop");
 
-                    htCompletedRequests.Remove(id);
+                    lock (htCompletedRequests)
+                    {
+                        htCompletedRequests.Remove(id);
+                    }
                     htRequests.Remove(id);
                     
                     Log("UnsubscribeSymbolHT Finish id= " + id);
@@ -1610,7 +1613,10 @@ namespace RestApi20
                         // The completion time is stamped when the response arrives, not when it is
                         // parsed. CheckTimeotedAndTryUpdate drops the whole account entry 30
                         // seconds after this.
-                        accsCompletedRequests[myRequestState.id] = DateTime.UtcNow;
+                        lock (accsCompletedRequests)
+                        {
+                            accsCompletedRequests[myRequestState.id] = DateTime.UtcNow;
+                        }
                     }
                 }
 
@@ -1880,17 +1886,20 @@ namespace RestApi20
             // cannot be changed while it is being enumerated.
             List<int> for_remove_compl = new List<int>();
 
-            foreach(int compl_id in htCompletedRequests.Keys)
+            lock (htCompletedRequests)
             {
-                if(htCompletedRequests[compl_id].AddSeconds(REQ_CLEAR_INFO_TIMEOUT) < DateTime.UtcNow)
+                foreach(int compl_id in htCompletedRequests.Keys)
                 {
-                    for_remove_compl.Add(compl_id);
+                    if(htCompletedRequests[compl_id].AddSeconds(REQ_CLEAR_INFO_TIMEOUT) < DateTime.UtcNow)
+                    {
+                        for_remove_compl.Add(compl_id);
+                    }
                 }
-            }
-            foreach(int for_rem in for_remove_compl)
-            {
-                htCompletedRequests.Remove(for_rem);
-                htRequests.Remove(for_rem);
+                foreach(int for_rem in for_remove_compl)
+                {
+                    htCompletedRequests.Remove(for_rem);
+                    htRequests.Remove(for_rem);
+                }
             }
 
             // The keys are copied for the same reason; a request still running is only stopped,
@@ -1938,17 +1947,20 @@ namespace RestApi20
 
             // This is the same 30-second expiry as for history requests. It can remove the very
             // account asked about, which then returns false below.
-            foreach (string compl_id in accsCompletedRequests.Keys)
+            lock (accsCompletedRequests)
             {
-                if (accsCompletedRequests[compl_id].AddSeconds(Rest20.REQ_CLEAR_INFO_TIMEOUT) < DateTime.UtcNow)
+                foreach (string compl_id in accsCompletedRequests.Keys)
                 {
-                    for_remove_compl.Add(compl_id);
+                    if (accsCompletedRequests[compl_id].AddSeconds(Rest20.REQ_CLEAR_INFO_TIMEOUT) < DateTime.UtcNow)
+                    {
+                        for_remove_compl.Add(compl_id);
+                    }
                 }
-            }
-            foreach (string for_rem in for_remove_compl)
-            {
-                accsCompletedRequests.Remove(for_rem);
-                accsRequests.Remove(for_rem);
+                foreach (string for_rem in for_remove_compl)
+                {
+                    accsCompletedRequests.Remove(for_rem);
+                    accsRequests.Remove(for_rem);
+                }
             }
             
             if (!accsRequests.ContainsKey(id))
@@ -2204,7 +2216,10 @@ namespace RestApi20
         {
             if(htCompletedRequests != null)
             {
-                htCompletedRequests[id] = DateTime.UtcNow;
+                lock (htCompletedRequests)
+                {
+                    htCompletedRequests[id] = DateTime.UtcNow;
+                }
             }
         }
     }

@@ -208,8 +208,6 @@ namespace RestApi20.Tests
                 callbacks.account_positions_callback = (id, p) => positions = p;
                 callbacks.account_transactions_callback = (id, t) => transactions = t;
 
-                // Rest20 stamps its completion table from the I/O threads without a lock, so the
-                // checks below run only once every reply of the update is in.
                 rest.UpdateAccount(ACCOUNT, 1, callbacks);
                 StandIn.WaitFor(() => null != details && null != positions && null != transactions);
                 StandIn.WaitFor(() => !rest.CheckTimeotedAndTryUpdate(ACCOUNT));
