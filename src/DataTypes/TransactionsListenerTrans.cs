@@ -405,6 +405,7 @@ namespace RestApi20.DataTypes
     /// </summary>
     public class OrderFillTransaction_v2 : OrderTransactionSpecifier
     {
+        public DateTime time { get; set; }
         public long orderID { get; set; }
         public String clientOrderID { get; set; }
         public int units { get; set; }
@@ -474,12 +475,9 @@ namespace RestApi20.DataTypes
         {
             return (System.DateTime.MinValue);
         }
-        /// <summary>
-        /// Returns the local clock at the moment of the call, not the time of the fill.
-        /// </summary>
         public override DateTime Time()
         {
-            return (System.DateTime.Now);
+            return (this.time);
         }
 
     }

@@ -109,6 +109,7 @@ namespace RestApi20.Tests
                 StandIn.WaitFor(() => heartbeats.Count > 0);
                 StandIn.Order(MARKET_BUY_EUR);
                 StandIn.WaitFor(() => transactions.Count == 2 && heartbeats.Last().heartbeat.last_trans_id == 2);
+                DateTime arrived = DateTime.Now;
 
                 Transaction_v2 created = transactions.First();
                 Assert.Equal("MARKET_ORDER", created.type);
@@ -124,6 +125,8 @@ namespace RestApi20.Tests
                 Assert.False(fill.IsCreated());
                 Assert.Equal(1.1022, fill.GetOrder().Price());
                 Assert.Equal(100, fill.GetOrder().FilledQty());
+                // The fill is dated by the server, after its order and before it came in.
+                Assert.InRange(fill.GetOrder().Time(), created.GetOrder().Time(), arrived);
                 Assert.Equal(StandIn.ACCOUNT_INT_ID, heartbeats.Last().heartbeat.account);
 
                 rest.UnsubscribeOrders();
