@@ -2088,7 +2088,14 @@ namespace RestApi20
                 {
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
 
-                    RequestError_v2 req_err = serializer.Deserialize<RequestError_v2>(sData);
+                    RequestError_v2 req_err = null;
+                    try
+                    {
+                        req_err = serializer.Deserialize<RequestError_v2>(sData);
+                    }
+                    catch (Exception ex)
+                    {
+                    }
 
                     if(req_err != null)
                     {
@@ -2120,7 +2127,14 @@ namespace RestApi20
                 {
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
 
-                    RequestError_v2 req_err = serializer.Deserialize<RequestError_v2>(sData);
+                    RequestError_v2 req_err = null;
+                    try
+                    {
+                        req_err = serializer.Deserialize<RequestError_v2>(sData);
+                    }
+                    catch (Exception ex)
+                    {
+                    }
 
                     if (req_err != null)
                     {

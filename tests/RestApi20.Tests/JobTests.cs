@@ -423,6 +423,14 @@ namespace RestApi20.Tests
                 RestBase.s_accessToken = "wrong";
                 Rest20.GetInstruments(ACCOUNT);
                 Assert.Contains("Message= \"Insufficient authorization to perform request.\"", errors.Last());
+
+                // An error page that is not JSON, a proxy's, is not reported and fails the request.
+                int reported = errors.Count;
+                using (new BadGateway())
+                {
+                    Assert.Empty(Rest20.GetInstruments(ACCOUNT));
+                }
+                Assert.Equal(reported, errors.Count);
             }
         }
     }

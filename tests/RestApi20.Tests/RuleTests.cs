@@ -154,6 +154,18 @@ namespace RestApi20.Tests
                 StandIn.WaitFor(() => statuses.Count == 2);
                 Assert.Equal(new[] { EHistoryRequestStatus.AsyncCompleted, EHistoryRequestStatus.Aborted }, statuses.ToArray());
                 Assert.Null(prices);
+
+                // An error page that is not JSON ends them the same way.
+                using (new BadGateway())
+                {
+                    rest.SubscribeSymbolRT(ACCOUNT, "EUR_USD", list => prices = list, hb => { });
+                    StandIn.WaitFor(() => errors.Count(e => e == "RatesRespCallback exc Status= ProtocolError") == 2);
+                    rest.UnsubscribeSymbolRT(ACCOUNT, "EUR_USD");
+                    rest.SubscribeSymbolHT(3, "EUR_USD", ACCOUNT, "M1", DateTime.Now.AddDays(-1), DateTime.Now, "M", 0, 0, (id, trade, ab, status) => statuses.Enqueue(status));
+                    StandIn.WaitFor(() => statuses.Count == 4);
+                }
+                Assert.Equal(EHistoryRequestStatus.Aborted, statuses.Last());
+                Assert.Null(prices);
             }
         }
 

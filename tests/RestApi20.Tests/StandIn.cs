@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -68,6 +69,53 @@ namespace RestApi20.Tests
         public static IOrderProperties Limit(string fields)
         {
             return (Rest20.PostMarketOrder<OrderCreateResponse_v2<LimitOrderTransaction_v2>>(ACCOUNT, "{\"order\":{\"type\":\"LIMIT\"," + fields + "}}"));
+        }
+    }
+
+    /// <summary>
+    /// A proxy that has lost the servers, on a free loopback port, with Rest20's addresses pointed
+    /// at it: every request gets a 502 and an HTML page.
+    /// </summary>
+    public class BadGateway : IDisposable
+    {
+        private HttpListener listener = new HttpListener();
+
+        public BadGateway()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            Rest20.s_apiServer = url;
+            Rest20.s_apiStreamServer = url;
+
+            Thread thread = new Thread(() =>
+            {
+                byte[] page = Encoding.ASCII.GetBytes("<html><body>502 Bad Gateway</body></html>");
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerResponse resp = listener.GetContext().Response;
+                        resp.StatusCode = 502;
+                        resp.ContentType = "text/html";
+                        resp.OutputStream.Write(page, 0, page.Length);
+                        resp.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            });
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
         }
     }
 }
