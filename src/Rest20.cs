@@ -682,14 +682,14 @@ namespace RestApi20
                 }
                 else
                 {
-                    // A zero-byte read is logged and a new read is queued anyway. This stream is
-                    // not closed on end-of-stream, unlike the orders stream.
+                    // End of stream closes the stream and clears it, as on the orders stream, and
+                    // the listener is told to reconnect. No new read is queued.
                     Log("RatesReadCallBack 0");
 
-                    if (myRequestState.bufferRead != null)
-                    {
-                        responseStream.BeginRead(myRequestState.bufferRead, 0, 1048576, new AsyncCallback(RatesReadCallBack), myRequestState);
-                    }
+                    myRequestState.responseStream.Close();
+                    myRequestState.responseStream = null;
+
+                    SendConnectionLost(ref myRequestState);
 
                     isdata_res = true;
                 }

@@ -67,7 +67,7 @@ namespace RestApi20.Tests
         [Fact]
         public void LivePrices_ComeUntilUnsubscribed()
         {
-            using (new StandIn())
+            using (StandIn standIn = new StandIn())
             {
                 Rest20 rest = new Rest20();
                 ConcurrentQueue<Price_v2> prices = new ConcurrentQueue<Price_v2>();
@@ -93,6 +93,14 @@ namespace RestApi20.Tests
                 int count = heartbeats.Count;
                 Thread.Sleep(600);
                 Assert.Equal(count, heartbeats.Count);
+
+                // When the server ends the stream, the listener is told once to reconnect.
+                rest.SubscribeSymbolRT(ACCOUNT, "EUR_USD", list => { }, hb => heartbeats.Enqueue(hb));
+                StandIn.WaitFor(() => heartbeats.Count > count);
+                standIn.Dispose();
+                StandIn.WaitFor(() => heartbeats.Any(hb => hb.need_reconnect));
+                Thread.Sleep(300);
+                Assert.Single(heartbeats, hb => hb.need_reconnect);
             }
         }
 
