@@ -1826,6 +1826,11 @@ namespace RestApi20
             
             AccountDetailsState new_acc_state = new AccountDetailsState(id, trans_id, false, account_callbacks);
             accsRequests[id] = new_acc_state;
+            // The new state is not completed yet, so the previous one's stamp must not expire it.
+            lock (accsCompletedRequests)
+            {
+                accsCompletedRequests.Remove(id);
+            }
 
             if (new_acc_state.IsNeedDetails())
             {                
