@@ -1286,9 +1286,10 @@ namespace RestApi20
         }
         private void CandlesReadCallBack(IAsyncResult asyncResult)
         {
+            HistoryRequestState myRequestState = RestApi20.Rest20.INVALID_HT_REQUEST;
             try
             {
-                HistoryRequestState myRequestState = (HistoryRequestState)asyncResult.AsyncState;
+                myRequestState = (HistoryRequestState)asyncResult.AsyncState;
                 Stream responseStream = myRequestState.responseStream;
 
                 if(responseStream == null) { return; }
@@ -1349,7 +1350,7 @@ namespace RestApi20
                                     // Prices come as strings in invariant format, "1.2345" for
                                     // example. Parsing with the current culture would misread the
                                     // decimal point on comma-decimal locales. A bad value throws,
-                                    // which ends this callback with no completion callback.
+                                    // and the request is then stopped and reported Aborted.
                                     trade_candle.openMid = Double.Parse(cs.mid.o, System.Globalization.CultureInfo.InvariantCulture);
                                     trade_candle.highMid = Double.Parse(cs.mid.h, System.Globalization.CultureInfo.InvariantCulture);
                                     trade_candle.lowMid = Double.Parse(cs.mid.l, System.Globalization.CultureInfo.InvariantCulture);
@@ -1435,9 +1436,21 @@ namespace RestApi20
             }
             catch (WebException ex)
             {
+                myRequestState.Stop();
+
+                if (myRequestState.callback != null)
+                {
+                    myRequestState.callback(myRequestState.id, null, null, EHistoryRequestStatus.Aborted);
+                }
             }
             catch (Exception ex)
             {
+                myRequestState.Stop();
+
+                if (myRequestState.callback != null)
+                {
+                    myRequestState.callback(myRequestState.id, null, null, EHistoryRequestStatus.Aborted);
+                }
             }
         }
 
