@@ -500,7 +500,7 @@ namespace RestApi20
                 // Read the response into a Stream object.
                 Stream responseStream = myRequestState.response.GetResponseStream();
                 myRequestState.responseStream = responseStream;
-                responseStream.BeginRead(myRequestState.bufferRead, 0, 1048576, new AsyncCallback(RatesReadCallBack), myRequestState);
+                responseStream.BeginRead(myRequestState.bufferRead, 0, RequestState.BUFFER_SIZE, new AsyncCallback(RatesReadCallBack), myRequestState);
             }
             catch (WebException ex)
             {
@@ -636,7 +636,7 @@ namespace RestApi20
                                             // need_reconnect=false tells the listener the stream
                                             // is alive.
                                             hb.heartbeat.account = 0;
-                                            hb.heartbeat.last_trans_id = -1;
+                                            hb.heartbeat.last_trans_id = INVALID_TRANS_ID;
                                             hb.heartbeat.time = ph.time;
                                             hb.need_reconnect = false;
                                         }
@@ -675,7 +675,7 @@ namespace RestApi20
                     // callback therefore holds up reading from the stream.
                     if (myRequestState.bufferRead != null)
                     {
-                        responseStream.BeginRead(myRequestState.bufferRead, 0, 1048576, new AsyncCallback(RatesReadCallBack), myRequestState);
+                        responseStream.BeginRead(myRequestState.bufferRead, 0, RequestState.BUFFER_SIZE, new AsyncCallback(RatesReadCallBack), myRequestState);
                     }
 
                     isdata_res = true;
@@ -738,7 +738,7 @@ namespace RestApi20
                         }
                         if(!isdata_res)
                         {
-                            responseStream.BeginRead(myRequestState.bufferRead, 0, 1048576, new AsyncCallback(RatesReadCallBack), myRequestState);
+                            responseStream.BeginRead(myRequestState.bufferRead, 0, RequestState.BUFFER_SIZE, new AsyncCallback(RatesReadCallBack), myRequestState);
                         }
 
                         Log("RatesReadCallBack end_read");
@@ -920,7 +920,7 @@ namespace RestApi20
                 // Read the response into a Stream object.
                 Stream responseStream = myRequestState.response.GetResponseStream();
                 myRequestState.responseStream = responseStream;
-                responseStream.BeginRead(myRequestState.bufferRead, 0, 1048576, new AsyncCallback(OrdersReadCallBack), myRequestState);
+                responseStream.BeginRead(myRequestState.bufferRead, 0, RequestState.BUFFER_SIZE, new AsyncCallback(OrdersReadCallBack), myRequestState);
             }
             catch (WebException ex)
             {
@@ -1146,7 +1146,7 @@ namespace RestApi20
                         myRequestState.trans_callback(translist);
                     }
 
-                    responseStream.BeginRead(myRequestState.bufferRead, 0, 1048576, new AsyncCallback(OrdersReadCallBack), myRequestState);
+                    responseStream.BeginRead(myRequestState.bufferRead, 0, RequestState.BUFFER_SIZE, new AsyncCallback(OrdersReadCallBack), myRequestState);
                 }
                 else
                 {
@@ -1232,7 +1232,7 @@ namespace RestApi20
                 myRequestState.response = (HttpWebResponse)myRequest.EndGetResponse(asynchronousResult);
                 Stream responseStream = myRequestState.response.GetResponseStream();
                 myRequestState.responseStream = responseStream;
-                responseStream.BeginRead(myRequestState.bufferRead, 0, 1048576, new AsyncCallback(CandlesReadCallBack), myRequestState);
+                responseStream.BeginRead(myRequestState.bufferRead, 0, RequestState.BUFFER_SIZE, new AsyncCallback(CandlesReadCallBack), myRequestState);
             }
             catch (WebException ex)
             {
@@ -1307,7 +1307,7 @@ namespace RestApi20
                 {
                     myRequestState.requestData.Append(Encoding.ASCII.GetString(myRequestState.bufferRead, 0, read));
 
-                    responseStream.BeginRead(myRequestState.bufferRead, 0, 1048576, new AsyncCallback(CandlesReadCallBack), myRequestState);
+                    responseStream.BeginRead(myRequestState.bufferRead, 0, RequestState.BUFFER_SIZE, new AsyncCallback(CandlesReadCallBack), myRequestState);
                 }
                 else
                 {
@@ -1637,7 +1637,7 @@ namespace RestApi20
                 myRequestState.response = (HttpWebResponse)myRequest.EndGetResponse(asynchronousResult);
                 Stream responseStream = myRequestState.response.GetResponseStream();
                 myRequestState.responseStream = responseStream;
-                responseStream.BeginRead(myRequestState.bufferRead, 0, 1048576, new AsyncCallback(AccountDetailsReadCallBack<T>), myRequestState);
+                responseStream.BeginRead(myRequestState.bufferRead, 0, RequestState.BUFFER_SIZE, new AsyncCallback(AccountDetailsReadCallBack<T>), myRequestState);
             }
             catch (WebException ex)
             {
@@ -1662,7 +1662,7 @@ namespace RestApi20
                 {
                     myRequestState.requestData.Append(Encoding.ASCII.GetString(myRequestState.bufferRead, 0, read));
 
-                    responseStream.BeginRead(myRequestState.bufferRead, 0, 1048576, new AsyncCallback(AccountDetailsReadCallBack<T>), myRequestState);
+                    responseStream.BeginRead(myRequestState.bufferRead, 0, RequestState.BUFFER_SIZE, new AsyncCallback(AccountDetailsReadCallBack<T>), myRequestState);
                 }
                 else
                 {

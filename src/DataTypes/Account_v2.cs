@@ -39,7 +39,7 @@ namespace RestApi20.DataTypes
             {
                 return (OrderTransactionSpecifier.INVALID_ACCOUNT_ID);
             }
-            return ((int)((user * 1000 + account) % 2147483647));
+            return ((int)((user * 1000 + account) % Int32.MaxValue));
         }
     }
 }

@@ -78,7 +78,7 @@ namespace RestApi20.DataTypes
         /// </summary>
         private static long GetIntID32(long BrokerID)
         {
-            return ((long)(BrokerID % 2147483647));
+            return (BrokerID % Int32.MaxValue);
         }
 
         /// <summary>
