@@ -79,8 +79,8 @@ namespace RestApi20
         }
         public static TradeData_v2 GetTradeData(string account, long trade_id)
         {
-            string RequestSting = Rest20.GetTradingServerURL() + "v3/accounts/" + account + "/trades/" + trade_id;
-            string sData = MakeRequest(RequestSting, "GET", null);
+            string RequestString = Rest20.GetTradingServerURL() + "v3/accounts/" + account + "/trades/" + trade_id;
+            string sData = MakeRequest(RequestString, "GET", null);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
 
@@ -99,8 +99,8 @@ namespace RestApi20
         }
         public static List<Order_v2> GetOrderList(string account)
         {
-            string RequestSting = Rest20.GetTradingServerURL() + "v3/accounts/" + account + "/pendingOrders";
-            string sData = MakeRequest(RequestSting, "GET", null);
+            string RequestString = Rest20.GetTradingServerURL() + "v3/accounts/" + account + "/pendingOrders";
+            string sData = MakeRequest(RequestString, "GET", null);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
 
@@ -200,8 +200,8 @@ namespace RestApi20
         }
         public static List<Position_v2> GetPositions(string account)
         {
-            string RequestSting = Rest20.GetTradingServerURL() + "v3/accounts/" + account + "/openPositions";
-            string sData = MakeRequest(RequestSting, "GET", null);
+            string RequestString = Rest20.GetTradingServerURL() + "v3/accounts/" + account + "/openPositions";
+            string sData = MakeRequest(RequestString, "GET", null);
 
             // An empty body returns null, while a body that fails to parse returns an empty list.
             // Callers can tell a failed request apart from no positions.
@@ -254,8 +254,8 @@ namespace RestApi20
         }
         public static IOrderProperties PostMarketOrder<T>(string account, string requestParams)
         {
-            string RequestSting = GetTradingServerURL() + "v3/accounts/" + account + "/orders";
-            string responseString = MakeRequest(RequestSting, "POST", requestParams);
+            string RequestString = GetTradingServerURL() + "v3/accounts/" + account + "/orders";
+            string responseString = MakeRequest(RequestString, "POST", requestParams);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             serializer.RegisterConverters(new JavaScriptConverter[] { new OrderTransactionConverter() });
@@ -275,9 +275,9 @@ namespace RestApi20
         }
         public static IOrderProperties ModifyOrder<T>(string account, long orderID, string requestParams)
         {
-            string RequestSting = GetTradingServerURL() + "v3/accounts/" + account + "/orders/" + orderID;
+            string RequestString = GetTradingServerURL() + "v3/accounts/" + account + "/orders/" + orderID;
 
-            string responseString = MakeRequest(RequestSting, "PUT", requestParams);
+            string responseString = MakeRequest(RequestString, "PUT", requestParams);
 
             // An empty response means the request failed, so null is returned without parsing.
             if (responseString.Length > 0)
@@ -382,8 +382,8 @@ namespace RestApi20
         }
         public static OrderResponse_v2 GetOrderInfo(string account, long orderID)
         {
-            string RequestSting = GetTradingServerURL() + "v3/accounts/" + account + "/orders/" + orderID;
-            string sData = MakeRequest(RequestSting, "GET", null);
+            string RequestString = GetTradingServerURL() + "v3/accounts/" + account + "/orders/" + orderID;
+            string sData = MakeRequest(RequestString, "GET", null);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
 
@@ -417,8 +417,8 @@ namespace RestApi20
         /// </summary>
         public static int CancelOrder(string account, long orderID)
         {
-            string RequestSting = GetTradingServerURL() + "v3/accounts/" + account + "/orders/" + orderID.ToString() + "/cancel";
-            string sData = MakeRequest(RequestSting, "PUT", null);
+            string RequestString = GetTradingServerURL() + "v3/accounts/" + account + "/orders/" + orderID.ToString() + "/cancel";
+            string sData = MakeRequest(RequestString, "PUT", null);
 
             if (sData.Length <= 0)
             {
@@ -449,8 +449,8 @@ namespace RestApi20
         }
         public static List<Instrument_v2> GetInstruments(string account)
         {
-            string RequestSting = GetTradingServerURL() + "v3/accounts/" + account + "/instruments";
-            string sData = MakeRequest(RequestSting, "GET", null);
+            string RequestString = GetTradingServerURL() + "v3/accounts/" + account + "/instruments";
+            string sData = MakeRequest(RequestString, "GET", null);
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
 
@@ -536,7 +536,7 @@ namespace RestApi20
             RatesRequestState myRequestState = null;
             string sData = "";
             Stream responseStream = null;
-            bool islight_res = false, isdata_res = false;
+            bool is_read_ended = false, is_read_handled = false;
             
             try
             {                
@@ -549,7 +549,7 @@ namespace RestApi20
                 }
 
                 int read = responseStream.EndRead(asyncResult);
-                islight_res = true;
+                is_read_ended = true;
 
                 if (read > 0)
                 {
@@ -596,7 +596,7 @@ namespace RestApi20
                                 myRequestState.prev_str = _w;
                             }
 
-                            bool HEARTBEAT_OR_EMPTY = false;
+                            bool IS_QUOTE = false;
 
                             if(p != null)
                             {
@@ -606,11 +606,11 @@ namespace RestApi20
                                     // instrument and at least one non-zero closeout price.
                                     // Anything else, including a heartbeat parsed as Price_v2,
                                     // goes down the heartbeat path and is never added to plist.
-                                    HEARTBEAT_OR_EMPTY = p.instrument.Length > 0 && (p.closeoutAsk != 0.0 || p.closeoutBid != 0.0);
+                                    IS_QUOTE = p.instrument.Length > 0 && (p.closeoutAsk != 0.0 || p.closeoutBid != 0.0);
                                 }
                             }
 
-                            if (!HEARTBEAT_OR_EMPTY)
+                            if (!IS_QUOTE)
                             {
                                 Heartbeat hb = null;
 
@@ -678,7 +678,7 @@ namespace RestApi20
                         responseStream.BeginRead(myRequestState.bufferRead, 0, RequestState.BUFFER_SIZE, new AsyncCallback(RatesReadCallBack), myRequestState);
                     }
 
-                    isdata_res = true;
+                    is_read_handled = true;
                 }
                 else
                 {
@@ -691,7 +691,7 @@ namespace RestApi20
 
                     SendConnectionLost(ref myRequestState);
 
-                    isdata_res = true;
+                    is_read_handled = true;
                 }
             }
             catch (WebException ex)
@@ -732,11 +732,11 @@ namespace RestApi20
                         // is finished at most once, and a new BeginRead is queued only if none was
                         // queued yet. This keeps the read loop alive after a parse or callback
                         // error without starting a second read.
-                        if(!islight_res)
+                        if(!is_read_ended)
                         {
                             responseStream.EndRead(asyncResult);
                         }
-                        if(!isdata_res)
+                        if(!is_read_handled)
                         {
                             responseStream.BeginRead(myRequestState.bufferRead, 0, RequestState.BUFFER_SIZE, new AsyncCallback(RatesReadCallBack), myRequestState);
                         }
@@ -2066,8 +2066,8 @@ namespace RestApi20
             // list of accounts.
             foreach(AccountProperties_v2 acc in accs)
             {
-                string RequestSting = Rest20.GetTradingServerURL() + "v3/accounts/" + acc.id;
-                string sData = MakeRequest(RequestSting, "GET", null);
+                string RequestString = Rest20.GetTradingServerURL() + "v3/accounts/" + acc.id;
+                string sData = MakeRequest(RequestString, "GET", null);
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
 
@@ -2181,34 +2181,34 @@ namespace RestApi20
 
             try
             {
-                HttpWebRequest request1 = (HttpWebRequest)WebRequest.Create(requestString);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(requestString);
 
-                Set_HTTP_Header(ref request1);
-                request1.KeepAlive = true;
-                request1.Method = method;
-                request1.Timeout = 30000;
+                Set_HTTP_Header(ref request);
+                request.KeepAlive = true;
+                request.Method = method;
+                request.Timeout = 30000;
 
                 // A body is written for POST and PATCH always, and for PUT only when postData is
                 // given; a PUT without one says so with a zero length, which Mono leaves out. A
                 // POST with null postData throws inside GetBytes and ends up returning "".
                 if (method == "PUT" && postData == null)
                 {
-                    request1.ContentLength = 0;
+                    request.ContentLength = 0;
                 }
                 if (method == "POST" || method == "PATCH" || (method == "PUT" && postData != null))
                 {
                     byte[] byteData = UTF8Encoding.UTF8.GetBytes(postData);
-                    request1.ContentType = "application/json";
-                    request1.ContentLength = byteData.Length;
+                    request.ContentType = "application/json";
+                    request.ContentLength = byteData.Length;
 
-                    using (var stream = request1.GetRequestStream())
+                    using (var stream = request.GetRequestStream())
                     {
                         stream.Write(byteData, 0, byteData.Length);
                         stream.Close();
                     }
                 }
 
-                using (WebResponse response = request1.GetResponse())
+                using (WebResponse response = request.GetResponse())
                 {
                     using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                     {
