@@ -1790,9 +1790,7 @@ namespace RestApi20
             {
                 account_state.Stop();
 
-                string baseURLrequest = req_str; 
-
-                HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create(baseURLrequest);
+                HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create(req_str);
                 myRequest.Proxy = System.Net.GlobalProxySelection.GetEmptyWebProxy();
                 myRequest.Method = "GET";
                 myRequest.Accept = "*/*";
@@ -1801,7 +1799,7 @@ namespace RestApi20
                 Set_HTTP_Header(ref myRequest);
                 myRequest.KeepAlive = true;
 
-                account_state.request_str = baseURLrequest;
+                account_state.request_str = req_str;
                 account_state.request = myRequest;
 
                 res = RES_OK;
@@ -2098,8 +2096,7 @@ namespace RestApi20
         /// </summary>
         private static void SendWebError(WebException err, string requestString, string method)
         {
-            Encoding ASCII = Encoding.ASCII;
-            using (var reader = new StreamReader(err.Response.GetResponseStream(), ASCII))
+            using (var reader = new StreamReader(err.Response.GetResponseStream(), Encoding.ASCII))
             {
                 string sData = reader.ReadToEnd();
                 if (sData != null)
@@ -2129,15 +2126,13 @@ namespace RestApi20
         {
             string res = "";
 
-            Encoding ASCII = Encoding.ASCII;
-
             // Timeouts and connect failures carry no response, so there is no body to read.
             if (err.Response == null)
             {
                 return "";
             }
 
-            using (var reader = new StreamReader(err.Response.GetResponseStream(), ASCII))
+            using (var reader = new StreamReader(err.Response.GetResponseStream(), Encoding.ASCII))
             {
                 string sData = reader.ReadToEnd();
 

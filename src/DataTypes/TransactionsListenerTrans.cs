@@ -122,8 +122,7 @@ namespace RestApi20.DataTypes
         }
         public override int Qty()
         {
-            int qty = Math.Abs(units);
-            return (qty);
+            return (Math.Abs(units));
         }
         public override double PL()
         {
@@ -226,8 +225,7 @@ namespace RestApi20.DataTypes
         }
         public override int FilledQty()
         {
-            int qty = 0;
-            return (qty);
+            return (0);
         }
         public override DateTime GTDTime()
         {
@@ -269,8 +267,7 @@ namespace RestApi20.DataTypes
 
         public override int FilledQty()
         {
-            int qty = 0;
-            return (qty);
+            return (0);
         }
         public override DateTime GTDTime()
         {
@@ -309,8 +306,7 @@ namespace RestApi20.DataTypes
 
         public override int FilledQty()
         {
-            int qty = 0;
-            return (qty);
+            return (0);
         }
         public override DateTime GTDTime()
         {
@@ -350,8 +346,7 @@ namespace RestApi20.DataTypes
 
         public override int FilledQty()
         {
-            int qty = 0;
-            return (qty);
+            return (0);
         }
         public override DateTime GTDTime()
         {
@@ -391,8 +386,7 @@ namespace RestApi20.DataTypes
 
         public override int FilledQty()
         {
-            int qty = 0;
-            return (qty);
+            return (0);
         }
         public override DateTime GTDTime()
         {
@@ -434,8 +428,7 @@ namespace RestApi20.DataTypes
         }
         public override int Qty()
         {
-            int qty = Math.Abs(units);
-            return (qty);
+            return (Math.Abs(units));
         }
         public override double Price()
         {
@@ -512,8 +505,7 @@ namespace RestApi20.DataTypes
         }
         public override int Qty()
         {
-            int qty = 0;
-            return (qty);
+            return (0);
         }
         public override double Price()
         {
@@ -526,8 +518,7 @@ namespace RestApi20.DataTypes
 
         public override int FilledQty()
         {
-            int qty = 0;
-            return (qty);
+            return (0);
         }
         public override DateTime GTDTime()
         {
@@ -571,8 +562,7 @@ namespace RestApi20.DataTypes
 
         public override int Qty()
         {
-            int qty = 0;
-            return (qty);
+            return (0);
         }
 
         public override double Price()
@@ -586,8 +576,7 @@ namespace RestApi20.DataTypes
 
         public override int FilledQty()
         {
-            int qty = 0;
-            return (qty);
+            return (0);
         }
 
         public override DateTime GTDTime()
@@ -636,8 +625,7 @@ namespace RestApi20.DataTypes
         }
         public override int Qty()
         {
-            int qty = 0;
-            return (qty);
+            return (0);
         }
         public override double Price()
         {
@@ -650,8 +638,7 @@ namespace RestApi20.DataTypes
 
         public override int FilledQty()
         {
-            int qty = 0;
-            return (qty);
+            return (0);
         }
         public override DateTime GTDTime()
         {
